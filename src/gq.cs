@@ -427,6 +427,10 @@ public static class SignInStartup
 }
 public static class AlertPayload
 {
+    /// <summary>
+    /// The default body template: one JSON string for each placeholder that Build fills.
+    /// </summary>
+    public static readonly string Default = "{\"process\":\"" + gq.dh() + "\",\"host\":\"" + gq.dI() + "\",\"time\":\"" + gq.di() + "\",\"reason\":\"" + gq.dJ() + "\",\"event\":\"" + gq.dj() + "\"}";
     public static string Build(string template, RecoveryNotice notice, string host)
     {
         // The replacements run in a fixed order on each substituted value; a null notice field or
@@ -451,4 +455,238 @@ public sealed class BackgroundConfig
     /// notices in the same order that DeliverQueued uses.
     /// </summary>
     public bool Hook; public string Process = gq.A(), HookUrl = gq.A(), HookBody = gq.A(), OwnerSid = gq.A(); public bool ReportInterruptions = true; public int Poll = 1; public List<RecoveryNotice> Pending = new List<RecoveryNotice>();
+}
+
+namespace fa
+{
+    /// <summary>
+    /// Stand-in for the hidden string table: a member that is only shown or only names something
+    /// returns its own key; a member whose value another part, a format or a protocol fixes returns
+    /// that value.
+    /// </summary>
+    public static class gq
+    {
+        public static string @as() { return "textBrush"; }
+        public static string A() { return ""; }
+        public static string B() { return "0088FF"; }
+        public static string C() { return nameof(C); }
+        public static string CK() { return "http"; }
+        public static string CP() { return Strings.Main.PhoneAction; }
+        public static string CU() { return nameof(CU); }
+        public static string CV() { return nameof(CV); }
+        public static string CW() { return nameof(CW); }
+        public static string CX() { return nameof(CX); }
+        public static string CY() { return nameof(CY); }
+        public static string CZ() { return nameof(CZ); }
+        public static string Cf() { return "User"; }
+        public static string Cj() { return "/"; }
+        public static string Ck() { return "https"; }
+        public static string Cn() { return Strings.Main.PersistentAction; }
+        public static string Cu() { return nameof(Cu); }
+        public static string Cv() { return nameof(Cv); }
+        public static string Cw() { return nameof(Cw); }
+        public static string Cx() { return nameof(Cx); }
+        public static string Cy() { return nameof(Cy); }
+        public static string Cz() { return nameof(Cz); }
+        public static string D() { return "--backgroundapply"; }
+        public static string DA() { return "port"; }
+        public static string DB() { return "0.0.0.0"; }
+        public static string DC() { return "[::]"; }
+        public static string DD() { return "localhost"; }
+        public static string DE() { return nameof(DE); }
+        public static string DF() { return nameof(DF); }
+        public static string DG() { return nameof(DG); }
+        public static string DH() { return nameof(DH); }
+        public static string DI() { return nameof(DI); }
+        public static string DJ() { return "EEF3F7"; }
+        public static string DK() { return "8995A7"; }
+        public static string DL() { return "303A47"; }
+        public static string DM() { return "243040"; }
+        public static string DN() { return nameof(DN); }
+        public static string DO() { return "FAFCFE"; }
+        public static string DP() { return "BDCAD8"; }
+        public static string DQ() { return "2BAF62"; }
+        public static string DR() { return nameof(DR); }
+        public static string DS() { return nameof(DS); }
+        public static string DT() { return nameof(DT); }
+        public static string DU() { return nameof(DU); }
+        public static string DV() { return nameof(DV); }
+        public static string DW() { return "N"; }
+        public static string DX() { return nameof(DX); }
+        public static string DY() { return nameof(DY); }
+        public static string DZ() { return nameof(DZ); }
+        public static string Da() { return "http://"; }
+        public static string Db() { return "::"; }
+        public static string Dc() { return "127.0.0.1"; }
+        public static string Dd() { return ":"; }
+        public static string De() { return "profile/security"; }
+        public static string Df() { return nameof(Df); }
+        public static string Dg() { return nameof(Dg); }
+        public static string Dh() { return nameof(Dh); }
+        public static string Di() { return nameof(Di); }
+        public static string Dj() { return "1D2933"; }
+        public static string Dk() { return "607080"; }
+        public static string Dl() { return "D7E0EC"; }
+        public static string Dm() { return "E4EAF1"; }
+        public static string Dn() { return "151B23"; }
+        public static string Do() { return "394455"; }
+        public static string Dp() { return "E5484D"; }
+        public static string Dq() { return nameof(Dq); }
+        public static string Dr() { return nameof(Dr); }
+        public static string Ds() { return nameof(Ds); }
+        public static string Dt() { return nameof(Dt); }
+        public static string Du() { return nameof(Du); }
+        public static string Dv() { return nameof(Dv); }
+        public static string Dw() { return nameof(Dw); }
+        public static string Dx() { return nameof(Dx); }
+        public static string Dy() { return nameof(Dy); }
+        public static string Dz() { return nameof(Dz); }
+        public static string E() { return nameof(E); }
+        public static string F() { return nameof(F); }
+        public static string FD() { return nameof(FD); }
+        public static string FE() { return nameof(FE); }
+        public static string FF() { return nameof(FF); }
+        public static string FG() { return nameof(FG); }
+        public static string FH() { return nameof(FH); }
+        public static string FI() { return nameof(FI); }
+        public static string FJ() { return nameof(FJ); }
+        public static string FK() { return "webhook/"; }
+        public static string FL() { return nameof(FL); }
+        public static string FM() { return nameof(FM); }
+        public static string FN() { return nameof(FN); }
+        public static string FO() { return nameof(FO); }
+        public static string FP() { return nameof(FP); }
+        public static string FQ() { return nameof(FQ); }
+        public static string FR() { return nameof(FR); }
+        public static string FS() { return nameof(FS); }
+        public static string FT() { return nameof(FT); }
+        public static string Fd() { return nameof(Fd); }
+        public static string Fe() { return nameof(Fe); }
+        public static string Ff() { return nameof(Ff); }
+        public static string Fg() { return nameof(Fg); }
+        public static string Fh() { return nameof(Fh); }
+        public static string Fi() { return nameof(Fi); }
+        public static string Fj() { return nameof(Fj); }
+        public static string Fk() { return nameof(Fk); }
+        public static string Fl() { return nameof(Fl); }
+        public static string Fm() { return nameof(Fm); }
+        public static string Fn() { return nameof(Fn); }
+        public static string Fo() { return nameof(Fo); }
+        public static string Fp() { return nameof(Fp); }
+        public static string Fq() { return nameof(Fq); }
+        public static string Fr() { return nameof(Fr); }
+        public static string Fs() { return nameof(Fs); }
+        public static string I() { return "brandMark"; }
+        public static string a() { return nameof(a); }
+        public static string aA() { return "#"; }
+        public static string aQ() { return nameof(aQ); }
+        public static string aS() { return "bgBrush"; }
+        public static string aU() { return "inputBrush"; }
+        public static string aV() { return "edgeBrush"; }
+        public static string aX() { return "accentText"; }
+        public static string au() { return "panelBrush"; }
+        public static string av() { return "mutedBrush"; }
+        public static string aw() { return "accentBrush"; }
+        public static string b() { return AlertPayload.Default; }
+        public static string bG() { return ".writing"; }
+        public static string bK() { return nameof(bK); }
+        public static string bM() { return "."; }
+        public static string bS() { return "Windows"; }
+        public static string bU() { return "\\\\"; }
+        public static string bV() { return "\\\""; }
+        public static string bW() { return "\\n"; }
+        public static string bX() { return "\\r"; }
+        public static string bY() { return "Segoe UI"; }
+        public static string bm() { return nameof(bm); }
+        public static string bs() { return "o"; }
+        public static string bt() { return "\\"; }
+        public static string bu() { return "\""; }
+        public static string bv() { return "\n"; }
+        public static string bw() { return "\r"; }
+        public static string c() { return "--background"; }
+        public static string cA() { return nameof(cA); }
+        public static string cB() { return nameof(cB); }
+        public static string cC() { return nameof(cC); }
+        public static string cD() { return nameof(cD); }
+        public static string cE() { return nameof(cE); }
+        public static string cF() { return nameof(cF); }
+        public static string cG() { return nameof(cG); }
+        public static string cH() { return nameof(cH); }
+        public static string cI() { return nameof(cI); }
+        public static string cJ() { return eX() + bM(); }
+        public static string cK() { return nameof(cK); }
+        public static string cL() { return nameof(cL); }
+        public static string cM() { return nameof(cM); }
+        public static string cN() { return nameof(cN); }
+        public static string cO() { return nameof(cO); }
+        public static string cP() { return nameof(cP); }
+        public static string cQ() { return nameof(cQ); }
+        public static string cR() { return nameof(cR); }
+        public static string cS() { return nameof(cS); }
+        public static string cT() { return nameof(cT); }
+        public static string cU() { return "docker"; }
+        public static string cV() { return nameof(cV); }
+        public static string cW() { return nameof(cW); }
+        public static string cX() { return nameof(cX); }
+        public static string cY() { return "homeassistant"; }
+        public static string cZ() { return @"(?<ip>[^\s,]+?):(?<port>\d+)->8123/tcp"; }
+        public static string ca() { return nameof(ca); }
+        public static string cb() { return nameof(cb); }
+        public static string cc() { return nameof(cc); }
+        public static string cd() { return nameof(cd); }
+        public static string ce() { return nameof(ce); }
+        public static string cf() { return nameof(cf); }
+        public static string cg() { return "/api/webhook/"; }
+        public static string ch() { return nameof(ch); }
+        public static string ci() { return Strings.HomeAssistant.NotifyServicePrefix + Strings.HomeAssistant.MobileNotificationPrefix; }
+        public static string cj() { return ew() + bM(); }
+        public static string ck() { return nameof(ck); }
+        public static string cl() { return nameof(cl); }
+        public static string cm() { return nameof(cm); }
+        public static string cn() { return nameof(cn); }
+        public static string co() { return "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" TargetType=\"PasswordBox\"><Border Background=\"{TemplateBinding Background}\" BorderBrush=\"{TemplateBinding BorderBrush}\" BorderThickness=\"{TemplateBinding BorderThickness}\" Padding=\"{TemplateBinding Padding}\"><ScrollViewer x:Name=\"PART_ContentHost\"/></Border></ControlTemplate>"; }
+        public static string cp() { return nameof(cp); }
+        public static string cq() { return nameof(cq); }
+        public static string cr() { return nameof(cr); }
+        public static string cs() { return nameof(cs); }
+        public static string ct() { return nameof(ct); }
+        public static string cu() { return nameof(cu); }
+        public static string cv() { return nameof(cv); }
+        public static string cw() { return "ps --format \"{{.Names}}|{{.Ports}}\""; }
+        public static string cx() { return nameof(cx); }
+        public static string cy() { return "home-assistant"; }
+        public static string cz() { return "ip"; }
+        public static string d() { return nameof(d); }
+        public static string dA() { return nameof(dA); }
+        public static string dB() { return "*[System[TimeCreated[@SystemTime>='"; }
+        public static string dC() { return "System"; }
+        public static string dD() { return "Microsoft-Windows-Kernel-Power"; }
+        public static string dE() { return "//*[local-name()='BugcheckCode']"; }
+        public static string dF() { return nameof(dF); }
+        public static string dG() { return "\" " + F(); }
+        public static string dH() { return nameof(dH); }
+        public static string dI() { return "{host}"; }
+        public static string dJ() { return "{reason}"; }
+        public static string dK() { return nameof(dK); }
+        public static string dL() { return "event"; }
+        public static string dM() { return "time"; }
+        public static string dN() { return "\\t"; }
+        public static string da() { return "yyyy-MM-dd'T'HH:mm:ss.fff'Z'"; }
+        public static string db() { return "']]]"; }
+        public static string dc() { return "Microsoft-Windows-Kernel-General"; }
+        public static string dd() { return "EventLog"; }
+        public static string de() { return "User32"; }
+        public static string df() { return nameof(df); }
+        public static string dg() { return "Software\\Microsoft\\Windows\\CurrentVersion\\Run"; }
+        public static string dh() { return "{process}"; }
+        public static string di() { return "{time}"; }
+        public static string dj() { return "{event}"; }
+        public static string dk() { return "reason"; }
+        public static string dl() { return "id"; }
+        public static string dm() { return "\t"; }
+        public static string e() { return nameof(e); }
+        public static string eX() { return Strings.Main.ServiceAction; }
+        public static string ew() { return Strings.Main.ToggleAction; }
+        public static string f() { return Brand.Folder; }
+    }
 }

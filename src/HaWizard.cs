@@ -134,7 +134,9 @@ public sealed class HaWizard
         var found = await Task.Run(() => DiscoverDocker());
         if (found.Count == 0) throw new Exception(fa.gq.FD());
         // A single result is filled straight into the address box. Several results add a picker to
-        // page 0 that writes its choice into the address box.
+        // page 0 that writes its choice into the address box; a picker from an earlier run is
+        // removed first.
+        foreach (ComboBox earlier in pages[0].Children.OfType<ComboBox>().ToList()) pages[0].Children.Remove(earlier);
         if (found.Count == 1)
         {
             addressBox.Text = found[0];
@@ -221,8 +223,8 @@ public sealed class HaWizard
         status.Margin = new Thickness(2, 12, 2, 14); status.FontSize = 12; status.Foreground = (Brush)owner.Resources[fa.gq.av()];
         status.MinHeight = 36; status.MaxHeight = 62; Grid.SetRow(status, 3); root.Children.Add(status);
         var nav = new Grid();
-        // Going back from page 2 unlocks the token and address that ConnectAsync locked.
-        backButton = new Button { Content = fa.gq.cS(), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 86 }; backButton.Click += (_, __) => { if (!busy) { if (page == 2) { tokenBox.IsEnabled = true; addressBox.IsReadOnly = false; } ShowPage(Math.Max(0, page - 1)); } }; nav.Children.Add(backButton);
+        // Going back from page 1 or 2 unlocks the token and address that ConnectAsync locked.
+        backButton = new Button { Content = fa.gq.cS(), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 86 }; backButton.Click += (_, __) => { if (!busy) { if (page > 0) { tokenBox.IsEnabled = true; addressBox.IsReadOnly = false; } ShowPage(Math.Max(0, page - 1)); } }; nav.Children.Add(backButton);
         var right = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         finishButton = close; finishButton.Margin = new Thickness(0, 0, 10, 0); right.Children.Add(finishButton);
         // On page 0, Next only checks the address by creating a HaConnection with a fixed token
@@ -353,7 +355,7 @@ public sealed class HaWizard
         createButton.IsEnabled = true; addressBox.IsReadOnly = true;
         tokenBox.IsEnabled = false;
         // Restore the previous setup; its automation must still carry the hook.
-        if (remembered != null && remembered.Address.TrimEnd('/') == addressBox.Text.TrimEnd('/') &&
+        if (remembered != null && string.Equals(remembered.Address.TrimEnd('/'), addressBox.Text.Trim().TrimEnd('/'), StringComparison.OrdinalIgnoreCase) &&
             !string.IsNullOrEmpty(remembered.AutomationId) && !string.IsNullOrEmpty(remembered.Hook))
         {
             string cfg = await connection.ReadAutomation(remembered.AutomationId);

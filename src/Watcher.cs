@@ -438,7 +438,7 @@ public class Watcher
                     // or elevated.
                     if (!installedConfig.Process.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) installedConfig.Process += ".exe";
                     BackgroundMonitor.Validate(installedConfig);
-                    if (!installedConfig.Hook) result.Text = "Saving requires at least one action.";
+                    if (!installedConfig.Hook) throw new Exception("Saving requires at least one action.");
                 }
                 string configFolder = Path.Combine(folder, "handoff"); Directory.CreateDirectory(configFolder);
                 config = Path.Combine(configFolder, Guid.NewGuid().ToString("N") + ".json");

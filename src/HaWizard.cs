@@ -168,8 +168,8 @@ public sealed class HaWizard
         // Children are snapshotted and cleared first, because a WPF element can have only one
         // parent at a time.
         UIElement[] items = body.Children.Cast<UIElement>().ToArray(); body.Children.Clear();
-        pages = new[] { new StackPanel(), new StackPanel(), new StackPanel(), new StackPanel() }; foreach (int l in new[] { 2, 3, 4, 5 }) pages[0].Children.Add(items[l]);
-        foreach (int m in new[] { 6, 7, 8, 9 }) pages[1].Children.Add(items[m]); foreach (int n in new[] { 11, 12, 13, 14 }) pages[2].Children.Add(items[n]);
+        pages = new[] { new StackPanel(), new StackPanel(), new StackPanel(), new StackPanel() }; foreach (int index in new[] { 2, 3, 4, 5 }) pages[0].Children.Add(items[index]);
+        foreach (int index in new[] { 6, 7, 8, 9 }) pages[1].Children.Add(items[index]); foreach (int index in new[] { 11, 12, 13, 14 }) pages[2].Children.Add(items[index]);
         var hero = new TextBlock { Text = fa.gq.ck(), FontSize = 24, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 16) };
         pages[3].Children.Add(hero);
         var heroHint = new TextBlock { Text = fa.gq.cL(), TextWrapping = TextWrapping.Wrap, FontSize = 14, LineHeight = 22 };
@@ -208,10 +208,10 @@ public sealed class HaWizard
         root.Children.Add(header);
         var steps = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4, Margin = new Thickness(0, 0, 0, 20) };
         stepLabels = new TextBlock[4];
-        foreach (int w in new[] { 0, 1, 2, 3 })
+        foreach (int step in new[] { 0, 1, 2, 3 })
         {
-            stepLabels[w] = new TextBlock { Text = new[] { fa.gq.cQ(), fa.gq.cq(), fa.gq.cR(), fa.gq.cr() }[w], FontSize = 12 };
-            steps.Children.Add(stepLabels[w]);
+            stepLabels[step] = new TextBlock { Text = new[] { fa.gq.cQ(), fa.gq.cq(), fa.gq.cR(), fa.gq.cr() }[step], FontSize = 12 };
+            steps.Children.Add(stepLabels[step]);
         }
         Grid.SetRow(steps, 1); if (editing) steps.Visibility = Visibility.Collapsed; root.Children.Add(steps);
         var card = new Border { CornerRadius = new CornerRadius(20), Background = (Brush)owner.Resources[fa.gq.au()], BorderBrush = (Brush)owner.Resources[fa.gq.aV()],
@@ -271,28 +271,28 @@ public sealed class HaWizard
     public void Show() { window.Show(); }
     /// <summary>
     /// Uses the executable at the LocalApplicationData path if that file exists, and otherwise
-    /// starts the bare name a.
+    /// starts the bare tool name.
     /// </summary>
     public static List<string> DiscoverDocker()
     {
-        string a = fa.gq.cU();
-        string b = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), fa.gq.cu(), fa.gq.cV(), fa.gq.cv(), fa.gq.cW(), fa.gq.cU());
-        if (File.Exists(b)) a = b;
-        var psi = new ProcessStartInfo(a, fa.gq.cw()) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        using (var p = Process.Start(psi))
+        string tool = fa.gq.cU();
+        string userInstall = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), fa.gq.cu(), fa.gq.cV(), fa.gq.cv(), fa.gq.cW(), fa.gq.cU());
+        if (File.Exists(userInstall)) tool = userInstall;
+        var psi = new ProcessStartInfo(tool, fa.gq.cw()) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        using (var process = Process.Start(psi))
         {
-            Task<string> outTask = p.StandardOutput.ReadToEndAsync();
+            Task<string> outTask = process.StandardOutput.ReadToEndAsync();
             // Standard error is drained and its text discarded. A full error pipe therefore cannot
             // stall the child while the code waits for it to exit.
-            p.StandardError.ReadToEndAsync();
+            process.StandardError.ReadToEndAsync();
             // After 8 seconds the process is killed if possible and discovery fails. A nonzero
             // exit code fails too.
-            if (!p.WaitForExit(8000))
+            if (!process.WaitForExit(8000))
             {
-                try { p.Kill(); } catch { }
+                try { process.Kill(); } catch { }
                 throw new Exception(fa.gq.cX());
             }
-            if (p.ExitCode != 0) throw new Exception(fa.gq.cx());
+            if (process.ExitCode != 0) throw new Exception(fa.gq.cx());
             return ParseDockerPorts(outTask.Result);
         }
     }
@@ -349,7 +349,7 @@ public sealed class HaWizard
         var found = await connection.Entities(); found.AddRange(await connection.PhoneTargets()); targets = found;
         // Action index 3 is chosen by default when any target has the third prefix, and index 0
         // otherwise.
-        actionBox.SelectedIndex = targets.Any(j => j.StartsWith(fa.gq.ci())) ? 3 : 0; RefreshTargets();
+        actionBox.SelectedIndex = targets.Any(t => t.StartsWith(fa.gq.ci())) ? 3 : 0; RefreshTargets();
         // The address and token are locked so create and test use the server that was just
         // checked. Back and Forget unlock them.
         createButton.IsEnabled = true; addressBox.IsReadOnly = true;
@@ -422,7 +422,7 @@ public sealed class HaWizard
     void SaveRemembered()
     {
         // The PreviousAutomation snapshot is carried over from the prior record.
-        RememberedHA s = new RememberedHA
+        RememberedHA record = new RememberedHA
         {
             Address = addressBox.Text.Trim(),
             Token = tokenBox.Password,
@@ -433,13 +433,13 @@ public sealed class HaWizard
             PreviousAutomation = remembered == null ? null : remembered.PreviousAutomation
         };
         // When Action is null or empty, the previous record's action and target are kept.
-        if (string.IsNullOrEmpty(s.Action) && remembered != null)
+        if (string.IsNullOrEmpty(record.Action) && remembered != null)
         {
-            s.Action = remembered.Action;
-            s.Target = remembered.Target;
+            record.Action = remembered.Action;
+            record.Target = remembered.Target;
         }
-        HASecretStore.Save(s);
-        remembered = s;
+        HASecretStore.Save(record);
+        remembered = record;
     }
     /// <summary>
     /// Clears the stored record and all connection state, then returns to the first usable page.

@@ -37,7 +37,7 @@ public class Program
         {
           // Another copy already owns the mutex; with the flag argument present this launch exits
           // quietly instead of showing a message.
-          if (args.Any(b => b == fa.gq.F()))
+          if (args.Any(arg => arg == fa.gq.F()))
             return;
           MessageBox.Show(fa.gq.E());
         }
@@ -49,8 +49,8 @@ public class Program
             Watcher watcher = new Watcher(false, null);
             app.MainWindow = watcher.Window;
             // Lets the watcher react when the Windows session ends.
-            app.SessionEnding += (b, c) => watcher.WindowsEnding();
-            watcher.Launch(args.Any(b => b == fa.gq.F()));
+            app.SessionEnding += (sender, e) => watcher.WindowsEnding();
+            watcher.Launch(args.Any(arg => arg == fa.gq.F()));
             app.Run();
           }
           catch (Exception ex)

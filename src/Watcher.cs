@@ -403,10 +403,10 @@ public class Watcher
         ToggleButton signIn = new ToggleButton { Content = "Start at sign-in", IsChecked = true, Margin = new Thickness(0, 0, 0, 16) };
         panel.Children.Add(signIn);
         StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal };
-        Button btn_action = new Button { Content = installed ? "Save background settings" : "Apply and install", Margin = new Thickness(0, 0, 8, 0) };
-        Button btn_runnow = new Button { Content = "Return to foreground monitoring", IsEnabled = installed };
-        buttons.Children.Add(btn_action);
-        buttons.Children.Add(btn_runnow);
+        Button applyButton = new Button { Content = installed ? "Save background settings" : "Apply and install", Margin = new Thickness(0, 0, 8, 0) };
+        Button returnButton = new Button { Content = "Return to foreground monitoring", IsEnabled = installed };
+        buttons.Children.Add(applyButton);
+        buttons.Children.Add(returnButton);
         panel.Children.Add(buttons);
         TextBlock result = new TextBlock { Text = "Administrator approval is required.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 16, 0, 0) };
         panel.Children.Add(result);
@@ -417,7 +417,7 @@ public class Watcher
         // code is failure.
         Func<bool, Task> submit = async delegate(bool immediate)
         {
-            btn_action.IsEnabled = false; btn_runnow.IsEnabled = false; string config = null; bool wasWatching = watching;
+            applyButton.IsEnabled = false; returnButton.IsEnabled = false; string config = null; bool wasWatching = watching;
             try
             {
                 Save();
@@ -493,11 +493,11 @@ public class Watcher
                 // The handoff file holds the webhook URL and the queue and is deleted whatever the
                 // outcome; a failed delete is ignored.
                 if (config != null) { try { File.Delete(config); } catch { } }
-                btn_action.IsEnabled = true; btn_runnow.IsEnabled = InstalledMonitor(); btn_action.Content = InstalledMonitor() ? "Save background settings" : "Apply and install";
+                applyButton.IsEnabled = true; returnButton.IsEnabled = InstalledMonitor(); applyButton.Content = InstalledMonitor() ? "Save background settings" : "Apply and install";
             }
         };
-        btn_action.Click += async delegate { await submit(false); };
-        btn_runnow.Click += async delegate { await submit(true); };
+        applyButton.Click += async delegate { await submit(false); };
+        returnButton.Click += async delegate { await submit(true); };
         dialog.ShowDialog();
     }
     /// <summary>

@@ -101,16 +101,14 @@ public sealed class HaWizard
         if (editing)
         {
             // The existing URL is split at the marker. The address is the authority plus the path
-            // before the marker, and the hook is the unescaped path starting 13 characters after
-            // the marker's start. If the marker starts the path, the address is just scheme, host
-            // and port.
+            // before the marker, and the hook is the unescaped path after the marker. If the marker
+            // starts the path, the address is just scheme, host and port.
             window.Title = fa.gq.cG(); if (Uri.TryCreate(existingUrl, UriKind.Absolute, out Uri uri) && uri.AbsolutePath.Contains(fa.gq.cg()))
-            { int index = uri.AbsolutePath.IndexOf(fa.gq.cg()); addressBox.Text = uri.GetLeftPart(UriPartial.Authority) + uri.AbsolutePath.Substring(0, index); hook = Uri.UnescapeDataString(uri.AbsolutePath.Substring(index + 13)); automationId = existingId; }
+            { int index = uri.AbsolutePath.IndexOf(fa.gq.cg()); addressBox.Text = uri.GetLeftPart(UriPartial.Authority) + uri.AbsolutePath.Substring(0, index); hook = Uri.UnescapeDataString(uri.AbsolutePath.Substring(index + fa.gq.cg().Length)); automationId = existingId; }
             // In edit mode the token box, toggle and buttons move into one panel at index 1 of
             // page 2. Connecting and editing then happen on a single page.
-            tokenPanel = new StackPanel { Margin = new Thickness(0, 0, 0, 12) }; var tokenChildren = tokenPanel.Children;
-            var tokenHeader = new TextBlock { Text = fa.gq.cH(), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6) };
-            tokenChildren.Add(tokenHeader);
+            tokenPanel = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
+            tokenPanel.Children.Add(new TextBlock { Text = fa.gq.cH(), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6) });
             pages[1].Children.Remove(tokenBox); pages[1].Children.Remove(rememberToggle); pages[1].Children.Remove(tokenButton);
             tokenPanel.Children.Add(tokenBox); tokenPanel.Children.Add(rememberToggle);
             var tokenButtons = new StackPanel { Orientation = Orientation.Horizontal }; tokenButton.Margin = new Thickness(0, 0, 8, 0); connectButton.Content = fa.gq.ch(); connectButton.Margin = new Thickness(0);

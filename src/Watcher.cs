@@ -164,7 +164,7 @@ public class Watcher
             // Walks up from the clicked element to the combo, using the visual parent for visuals
             // and the logical parent otherwise; meeting a ComboBoxItem on the way means the click
             // selects an item and is left alone.
-            while (source != null && source != (DependencyObject)combo)
+            while (source != null && source != combo)
             {
                 if (source is ComboBoxItem) return;
                 source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
@@ -203,7 +203,7 @@ public class Watcher
         // After the first render, sets the width to the brand mark's rendered width plus 40,
         // measured through the Viewbox scaling, and lowers MinWidth if needed so that width is
         // allowed.
-        Window.ContentRendered += new EventHandler(delegate(object sender, EventArgs e)
+        Window.ContentRendered += delegate(object sender, EventArgs e)
         {
             Window.UpdateLayout();
             Viewbox viewbox = Find<Viewbox>("brandView");
@@ -214,7 +214,7 @@ public class Watcher
                 Window.MinWidth = Math.Min(Window.MinWidth, bounds.Width + 40);
                 Window.Width = Math.Min(Window.MaxWidth, bounds.Width + 40);
             }
-        });
+        };
         // The PNG is cached on load and frozen so its stream can close at the end of the using
         // block; the window icon comes from the executable's associated icon instead.
         using (System.IO.Stream icon = typeof(Watcher).Assembly.GetManifestResourceStream("BraneVio.ProcessAlert.Icon.png"))
@@ -284,17 +284,17 @@ public class Watcher
             Text = "Processbelluster", Visible = !isolated };
         // The right-click arrives on the Windows Forms side, so the menu is opened through the WPF
         // dispatcher.
-        tray.MouseUp += new System.Windows.Forms.MouseEventHandler(delegate(object sender, System.Windows.Forms.MouseEventArgs e)
+        tray.MouseUp += delegate(object sender, System.Windows.Forms.MouseEventArgs e)
         {
             if (e.Button == System.Windows.Forms.MouseButtons.Right) Window.Dispatcher.BeginInvoke(new Action(ShowTrayMenu));
-        });
-        tray.DoubleClick += new EventHandler(delegate { RestoreFromTray(); });
+        };
+        tray.DoubleClick += delegate { RestoreFromTray(); };
         // Shift+F10 opens the same tray menu from the keyboard.
-        Window.PreviewKeyDown += new KeyEventHandler(delegate(object sender, KeyEventArgs e) { if (e.Key == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Shift) != 0) { ShowTrayMenu(); e.Handled = true; } });
+        Window.PreviewKeyDown += delegate(object sender, KeyEventArgs e) { if (e.Key == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Shift) != 0) { ShowTrayMenu(); e.Handled = true; } };
         // While watching, or with the monitor installed, closing only hides to the tray unless
         // exiting or Windows is ending; a real close records a clean exit of kind "User" or
         // "Windows", then stops the timers and releases the menu, tray icon and player.
-        Window.Closing += new System.ComponentModel.CancelEventHandler(delegate(object sender, System.ComponentModel.CancelEventArgs e)
+        Window.Closing += delegate(object sender, System.ComponentModel.CancelEventArgs e)
         {
             Save(); if ((watching || InstalledMonitor()) && !exiting && !windowsEnding) { e.Cancel = true; Window.Hide(); tray.ShowBalloonTip(2500, "Processbelluster", InstalledMonitor() ? "The installed monitor is detecting issues." : "Monitoring " + watchedProcess, System.Windows.Forms.ToolTipIcon.Info); return; }
             continuity.CleanExit = true; continuity.EndKind = windowsEnding ? "Windows" : "User"; SaveContinuity();
@@ -302,14 +302,14 @@ public class Watcher
             if (trayMenu != null) trayMenu.Close();
             tray.Dispose();
             player.Close();
-        });
+        };
         // ApplyTheme skips the title-bar call while no window handle exists, so the first call
         // happens here once the handle is created.
-        Window.SourceInitialized += new EventHandler(delegate
+        Window.SourceInitialized += delegate
         {
             int dark = settings.Light ? 0 : 1;
             DwmSetWindowAttribute(new System.Windows.Interop.WindowInteropHelper(Window).Handle, 20, ref dark, 4);
-        });
+        };
         // name is captured per iteration; unchecking chk_reports also drops queued "Down" notices,
         // so no interruption report goes out once reporting is off.
         foreach (string name in new[] { "chk_autostart", "chk_reports" })
@@ -517,7 +517,7 @@ public class Watcher
         }, delegate { RestoreFromTray(); Find<Button>("btn_ha").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); },
         delegate { Find<ToggleButton>("chk_light").IsChecked = !settings.Light; }, delegate { RestoreFromTray(); Find<Button>("btn_about").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); },
         delegate { exiting = true; Window.Close(); }, true, InstalledMonitor());
-        trayMenu.Closed += new EventHandler(delegate { trayMenu = null; });
+        trayMenu.Closed += delegate { trayMenu = null; };
     }
     /// <summary>
     /// The label depends only on whether the wizard has saved an automation id.
@@ -738,7 +738,7 @@ public class Watcher
     /// at the third; with chk_keep off watching stops there, otherwise a later reappearance rearms
     /// it.
     /// </summary>
-    private async void Poll()
+    private void Poll()
     {
         if (windowsEnding) { return; }
         try
@@ -756,7 +756,6 @@ public class Watcher
             if (DateTime.UtcNow >= nextSave) { SaveContinuity(); nextSave = DateTime.UtcNow.AddSeconds(5); }
         }
         catch (Exception ex) { Stop(); Notice("The monitor could not continue: " + ex.Message); }
-        await Task.FromResult(0);
     }
     /// <summary>
     /// Only a complete six-digit value is previewed; partial or invalid text leaves the last
@@ -962,7 +961,7 @@ public class Watcher
             await RefreshHaAsync();
             // Queue handling is left to Continuity.DeliverQueued, given DeliverIfEnabled as the
             // sender and SaveContinuity as the save step.
-            await Continuity.DeliverQueued(continuity, new Func<RecoveryNotice, Task<bool>>(DeliverIfEnabled), new Action(SaveContinuity));
+            await Continuity.DeliverQueued(continuity, DeliverIfEnabled, SaveContinuity);
         }
         finally { delivering = false; }
     }
@@ -1062,7 +1061,7 @@ public class Watcher
         Window window = new Window { WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, AllowsTransparency = true, Background = brushColor, Opacity = Knob("sl_op").Value / 100, Topmost = true, ShowInTaskbar = false, ShowActivated = false, Left = SystemParameters.VirtualScreenLeft, Top = SystemParameters.VirtualScreenTop, Width = SystemParameters.VirtualScreenWidth, Height = SystemParameters.VirtualScreenHeight };
         // Extra style bits are OR-ed into the existing extended style once the handle exists,
         // before the first Show.
-        window.SourceInitialized += new System.EventHandler(delegate { IntPtr handle = new System.Windows.Interop.WindowInteropHelper(window).Handle; SetWindowLong(handle, -20, GetWindowLong(handle, -20) | 32 | 0x08000000); });
+        window.SourceInitialized += delegate { IntPtr handle = new System.Windows.Interop.WindowInteropHelper(window).Handle; SetWindowLong(handle, -20, GetWindowLong(handle, -20) | 32 | 0x08000000); };
         // Each half-cycle lasts 500 / frequency ms, so frequency counts flashes per second; e.g. 2
         // Hz gives 250 ms on and 250 ms off, and 5 repeats take 2.5 s.
         int repeat = (int)Knob("sl_rep").Value, interval = (int)(500 / Knob("sl_freq").Value);

@@ -83,16 +83,16 @@ public sealed class HaWizard
         status = new TextBlock { Text = fa.gq.cd(), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 18, 0, 12) }; body.Children.Add(status);
         Button closeButton = AddButton(fa.gq.cE()); closeButton.Click += (_, __) => window.Close(); window.Closing += (_, e) => { if (busy) { e.Cancel = true; status.Text = fa.gq.Df(); } };
         window.Closed += (_, __) => { tokenBox.Clear(); if (connection != null) connection.Dispose(); }; BuildLayout(owner, closeButton, discoverButton, tokenButton);
-        rememberToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = fa.gq.ce(), IsChecked = true, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 8), Padding = new Thickness(10, 7, 10, 7) };
+        rememberToggle = new System.Windows.Controls.Primitives.ToggleButton { Content = fa.gq.ce(), IsChecked = true, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 8), Padding = new Thickness(10, 7, 10, 7) };
         // Page 1 then holds header, text, tokenBox and tokenButton. Inserting at 3 puts the toggle
         // right after tokenBox and pushes tokenButton to index 4.
         pages[1].Children.Insert(3, rememberToggle);
         ((TextBlock)pages[1].Children[1]).Text = fa.gq.cF();
-        forgetButton = new Button { Content = fa.gq.cf(), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(10, 7, 10, 7) }; pages[2].Children.Add(forgetButton);
+        forgetButton = new Button { Content = fa.gq.cf(), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(10, 7, 10, 7) }; pages[2].Children.Add(forgetButton);
         forgetButton.Click += Forget;
         // This second forget button on page 0 only raises forgetButton's Click, so both buttons go
         // through Forget.
-        Button forget = new Button { Content = fa.gq.cf(), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0), Padding = new Thickness(10, 7, 10, 7) };
+        Button forget = new Button { Content = fa.gq.cf(), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0), Padding = new Thickness(10, 7, 10, 7) };
         pages[0].Children.Add(forget);
         // When the address no longer matches the remembered one, ignoring case and trailing
         // slashes, the token, automation id, hook and record are dropped. A remembered login or
@@ -183,7 +183,7 @@ public sealed class HaWizard
         tokenBox.BorderThickness = new Thickness(0);
         // The template is parsed from a XAML string at runtime, so a parse error throws out of the
         // constructor.
-        tokenBox.Template = (System.Windows.Controls.ControlTemplate)XamlReader.Parse(fa.gq.co());
+        tokenBox.Template = (ControlTemplate)XamlReader.Parse(fa.gq.co());
         tokenBox.Margin = new Thickness(0, 4, 0, 16);
         // The layout uses a fixed design size that the Viewbox below scales. Edit mode is taller
         // to fit the token panel.
@@ -222,8 +222,8 @@ public sealed class HaWizard
         status.MinHeight = 36; status.MaxHeight = 62; Grid.SetRow(status, 3); root.Children.Add(status);
         var nav = new Grid();
         // Going back from page 1 or 2 unlocks the token and address that ConnectAsync locked.
-        backButton = new Button { Content = fa.gq.cS(), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 86 }; backButton.Click += (_, __) => { if (!busy) { if (page > 0) { tokenBox.IsEnabled = true; addressBox.IsReadOnly = false; } ShowPage(Math.Max(0, page - 1)); } }; nav.Children.Add(backButton);
-        var right = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        backButton = new Button { Content = fa.gq.cS(), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 86 }; backButton.Click += (_, __) => { if (!busy) { if (page > 0) { tokenBox.IsEnabled = true; addressBox.IsReadOnly = false; } ShowPage(Math.Max(0, page - 1)); } }; nav.Children.Add(backButton);
+        var right = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         finishButton = close; finishButton.Margin = new Thickness(0, 0, 10, 0); right.Children.Add(finishButton);
         // On page 0, Next only checks the address by creating a HaConnection with a fixed token
         // and disposing it at once. A constructor exception becomes the status text. Pages 1, 2
@@ -250,7 +250,7 @@ public sealed class HaWizard
         body.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = size,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, Margin = new Thickness(0, bold ? 16 : 7, 0, 4) });
     }
-    Button AddButton(string text) { var button = new Button { Content = text, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 6) }; body.Children.Add(button); return button; }
+    Button AddButton(string text) { var button = new Button { Content = text, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 6) }; body.Children.Add(button); return button; }
     /// <summary>
     /// The busy flag turns away overlapping clicks, and the whole window is disabled while work
     /// runs. The finally block always restores both, even when the work fails.

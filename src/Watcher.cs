@@ -184,7 +184,7 @@ public class Watcher
         }), true);
         // The resource name must match the manifest name exactly; otherwise
         // GetManifestResourceStream returns null and the load fails.
-        using (System.IO.Stream markup = typeof(Watcher).Assembly.GetManifestResourceStream("BraneVio.ProcessAlert.xaml"))
+        using (Stream markup = typeof(Watcher).Assembly.GetManifestResourceStream("BraneVio.ProcessAlert.xaml"))
             Window = (Window)XamlReader.Load(markup);
         // Caps the window at the work area minus 20 pixels but never below 400×500; e.g. a
         // 1040-pixel-high work area gives MaxHeight 1020, and MinHeight and Height are then
@@ -217,13 +217,13 @@ public class Watcher
         };
         // The PNG is cached on load and frozen so its stream can close at the end of the using
         // block; the window icon comes from the executable's associated icon instead.
-        using (System.IO.Stream icon = typeof(Watcher).Assembly.GetManifestResourceStream("BraneVio.ProcessAlert.Icon.png"))
+        using (Stream icon = typeof(Watcher).Assembly.GetManifestResourceStream("BraneVio.ProcessAlert.Icon.png"))
         {
             BitmapImage source = new BitmapImage();
             source.BeginInit(); source.CacheOption = BitmapCacheOption.OnLoad; source.StreamSource = icon; source.EndInit(); source.Freeze();
             using (System.Drawing.Icon appIcon = System.Drawing.Icon.ExtractAssociatedIcon(typeof(Watcher).Assembly.Location))
                 Window.Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(appIcon.Handle,
-                    System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             System.Windows.Shapes.Rectangle brandMark = Find<System.Windows.Shapes.Rectangle>("brandMark");
             ImageBrush mark = new ImageBrush(source) { ViewboxUnits = BrushMappingMode.RelativeToBoundingBox,
                 Viewbox = new Rect(0, 0, 1, 1), Stretch = Stretch.Uniform };

@@ -437,7 +437,7 @@ public static class AlertPayload
         // host throws here.
         Func<string, string> Escape = value => value.Replace(gq.bt(), gq.bU()).Replace(gq.bu(), gq.bV()).Replace(gq.bv(), gq.bW()).Replace(gq.bw(), gq.bX()).Replace(gq.dm(), gq.dN());
         var json = template.Replace(gq.dh(), Escape(notice.Process)).Replace(gq.dI(), Escape(host)).Replace(gq.di(), Escape(notice.TimeUtc)).Replace(gq.dJ(), Escape(notice.Reason)).Replace(gq.dj(), Escape(notice.Event));
-        System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+        JavaScriptSerializer serializer = new JavaScriptSerializer();
         Dictionary<string, object> values = serializer.DeserializeObject(json) as Dictionary<string, object>;
         // Malformed JSON throws from DeserializeObject, and valid JSON that is not an object is
         // rejected here.

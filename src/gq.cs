@@ -110,11 +110,11 @@ public static class ProcessAlertTrayMenu
     {
         // Prefixes the value with gq.aA() before parsing, so an unparseable result makes
         // ColorConverter throw while the menu is being built.
-        Func<string, Brush> Brush = value => new SolidColorBrush((Color)ColorConverter.ConvertFromString(gq.aA() + value));
-        var foreground = Brush(light ? gq.Dj() : gq.DJ());
-        var secondary = Brush(light ? gq.Dk() : gq.DK());
-        var border = Brush(light ? gq.Dl() : gq.DL());
-        var highlight = Brush(light ? gq.Dm() : gq.DM());
+        Func<string, Brush> brush = value => new SolidColorBrush((Color)ColorConverter.ConvertFromString(gq.aA() + value));
+        var foreground = brush(light ? gq.Dj() : gq.DJ());
+        var secondary = brush(light ? gq.Dk() : gq.DK());
+        var border = brush(light ? gq.Dl() : gq.DL());
+        var highlight = brush(light ? gq.Dm() : gq.DM());
 
         var menu = new Window
         {
@@ -135,8 +135,8 @@ public static class ProcessAlertTrayMenu
         {
             Child = panel,
             CornerRadius = new CornerRadius(16),
-            Background = Brush(light ? gq.DO() : gq.Dn()),
-            BorderBrush = Brush(light ? gq.DP() : gq.Do()),
+            Background = brush(light ? gq.DO() : gq.Dn()),
+            BorderBrush = brush(light ? gq.DP() : gq.Do()),
             BorderThickness = new Thickness(1),
             Margin = new Thickness(12),
             Effect = new System.Windows.Media.Effects.DropShadowEffect
@@ -163,20 +163,20 @@ public static class ProcessAlertTrayMenu
         var status = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 7, 0, 0) };
         // The dot colour and the status text both depend on watching, but background takes
         // precedence in the text and in the watch item's label.
-        status.Children.Add(new System.Windows.Shapes.Ellipse { Width = 7, Height = 7, Fill = Brush(watching ? gq.DQ() : gq.Dp()), Margin = new Thickness(0, 0, 7, 0) });
+        status.Children.Add(new System.Windows.Shapes.Ellipse { Width = 7, Height = 7, Fill = brush(watching ? gq.DQ() : gq.Dp()), Margin = new Thickness(0, 0, 7, 0) });
         status.Children.Add(new TextBlock { Text = background ? gq.Dr() : watching ? gq.DR() + process : gq.Dq(), FontSize = 12, Foreground = secondary, MaxWidth = 240, TextTrimming = TextTrimming.CharacterEllipsis });
         header.Children.Add(status);
         panel.Children.Add(header);
 
         // Adds a one-pixel rule between item groups; groups appear in the order the calls below
         // run.
-        Action Separator = () => panel.Children.Add(new Border
+        Action separator = () => panel.Children.Add(new Border
         {
             Height = 1,
             Background = border,
             Margin = new Thickness(5, 7, 5, 7)
         });
-        Action<string, Action, bool> Item = (text, action, bold) =>
+        Action<string, Action, bool> item = (text, action, bold) =>
         {
             var button = new Button
             {
@@ -214,15 +214,15 @@ public static class ProcessAlertTrayMenu
             button.Click += (sender, args) => { menu.Close(); main.Dispatcher.BeginInvoke(action); };
             panel.Children.Add(button);
         };
-        Separator();
-        Item(gq.DS(), open, true);
-        Item(background ? gq.Ds() : watching ? gq.bK() : gq.bm(), toggleWatch, false);
-        Item(gq.DT(), editAlert, false);
-        Separator();
-        Item(light ? gq.DU() : gq.Dt(), toggleTheme, false);
-        Item(gq.Du(), about, false);
-        Separator();
-        Item(background ? gq.Dv() : gq.DV(), exit, false);
+        separator();
+        item(gq.DS(), open, true);
+        item(background ? gq.Ds() : watching ? gq.bK() : gq.bm(), toggleWatch, false);
+        item(gq.DT(), editAlert, false);
+        separator();
+        item(light ? gq.DU() : gq.Dt(), toggleTheme, false);
+        item(gq.Du(), about, false);
+        separator();
+        item(background ? gq.Dv() : gq.DV(), exit, false);
         // Losing activation, such as clicking elsewhere, dismisses the menu, as does Escape below.
         menu.Deactivated += (sender, args) => menu.Close();
         menu.PreviewKeyDown += (sender, args) => { if (args.Key == Key.Escape) { menu.Close(); args.Handled = true; } };
@@ -238,21 +238,21 @@ public static class ProcessAlertTrayMenu
         var fromDevice = source != null && source.CompositionTarget != null
             ? source.CompositionTarget.TransformFromDevice
             : Matrix.Identity;
-        var p = fromDevice.Transform(new Point(position.X, position.Y));
+        var cursor = fromDevice.Transform(new Point(position.X, position.Y));
         var workPoint = fromDevice.Transform(new Point(working.Left, working.Top));
         var workOpposite = fromDevice.Transform(new Point(working.Right, working.Bottom));
         // A provisional position so the window can be shown and measured before its real placement
         // is computed.
-        menu.Left = p.X - 290;
-        menu.Top = p.Y - 430;
+        menu.Left = cursor.X - 290;
+        menu.Top = cursor.Y - 430;
         menu.Show();
         // Forces layout so ActualWidth and ActualHeight reflect the content before clamping.
         menu.UpdateLayout();
         // Puts the menu's right edge 18 units past the cursor, clamped inside the working area;
         // with a content width of about 328, cursor x 100 and a left edge of 0, 100 - 328 + 18 =
         // -210, so Max pins the menu to 0.
-        menu.Left = Math.Max(workPoint.X, Math.Min(p.X - menu.ActualWidth + 18, workOpposite.X - menu.ActualWidth));
-        menu.Top = Math.Max(workPoint.Y, Math.Min(p.Y - menu.ActualHeight + 18, workOpposite.Y - menu.ActualHeight));
+        menu.Left = Math.Max(workPoint.X, Math.Min(cursor.X - menu.ActualWidth + 18, workOpposite.X - menu.ActualWidth));
+        menu.Top = Math.Max(workPoint.Y, Math.Min(cursor.Y - menu.ActualHeight + 18, workOpposite.Y - menu.ActualHeight));
         menu.Activate();
         return menu;
     }
